@@ -10,6 +10,7 @@ namespace BelreTo.Models
         public FontSizeSettings Font { get; set; } = new FontSizeSettings();
         public VisionSettings Vision { get; set; } = new VisionSettings();
         public PluginLogSettings PluginLog { get; set; } = new PluginLogSettings();
+        public List<BelreTo.Feeder.FeederInfo> Feeders { get; set; } = new();
     }
 
     /// <summary>界面字号与尺寸（App.UpdateFontResources 写入应用资源）。</summary>
