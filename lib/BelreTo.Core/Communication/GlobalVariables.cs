@@ -9,7 +9,7 @@ namespace BelreTo.Communication.Models
         Product,
     }
 
-    /// <summary>一个全局变量（变量表中的一行）。</summary>
+    /// <summary>变量表中的一行。</summary>
     public class GlobalVariableModel : BindableBase
     {
         private string _name = "";
@@ -27,7 +27,7 @@ namespace BelreTo.Communication.Models
         private int _index;
         public int Index { get => _index; set => SetProperty(ref _index, value); }
 
-        /// <summary>按类型新建变量：默认名为 类型+序号（如 int1），默认值为该类型的零值。</summary>
+        /// <summary>默认名为 类型+序号（如 int1），值为该类型的零值。</summary>
         public static GlobalVariableModel Create(string dataType, VarScope scope, int index) => new GlobalVariableModel
         {
             Name = $"{dataType}{index + 1}",
@@ -66,16 +66,14 @@ namespace BelreTo.Communication
         private List<GlobalVariableModel> _global = new List<GlobalVariableModel>();
         private List<GlobalVariableModel> _product = new List<GlobalVariableModel>();
 
-        /// <summary>读取系统级变量。</summary>
         public void LoadGlobalScoped() => _global = ReadSnapshotList(PathHelper.ConfigurationFile("GlobalVars.json"));
 
-        /// <summary>读取产品级变量（运行产品切换或其变量被保存时）。</summary>
         public void LoadProductScoped(string path) => _product = ReadSnapshotList(path);
 
         /// <summary>当前生效的变量：系统变量在前，产品变量在后。</summary>
         public List<GlobalVariableModel> CurrentVariables => _global.Concat(_product).ToList();
 
-        /// <summary>读取变量表文件；文件不存在时为空表。</summary>
+        /// <summary>文件不存在时为空表。</summary>
         public List<GlobalVariableModel> ReadSnapshotList(string path) => JsonFile.Load<List<GlobalVariableModel>>(path);
 
         public void WriteSnapshotList(string path, IEnumerable<GlobalVariableModel> items) => JsonFile.Save(path, items.ToList());

@@ -25,7 +25,6 @@ namespace BelreTo.FlowEditor
             set { if (SetProperty(ref _name, value)) IsDirty = true; }
         }
 
-        /// <summary>步骤表（DataGrid 新增的行也直接加到这里）。</summary>
         public ObservableCollection<FlowStep> Steps { get; }
 
         private bool _isDirty;
@@ -48,7 +47,7 @@ namespace BelreTo.FlowEditor
         {
             FlowTabs.CollectionChanged += OnTabsChanged;
             AddFlowCommand = new DelegateCommand(AddFlow);
-            RemoveFlowCommand = new DelegateCommand(RemoveFlow, () => SelectedTab != null).ObservesProperty(() => SelectedTab);
+            RemoveFlowCommand = new DelegateCommand(RemoveFlow);
         }
 
         public ObservableCollection<FlowTab> FlowTabs { get; } = new ObservableCollection<FlowTab>();
@@ -56,16 +55,14 @@ namespace BelreTo.FlowEditor
         private FlowTab _selectedTab;
         public FlowTab SelectedTab { get => _selectedTab; set => SetProperty(ref _selectedTab, value); }
 
-        /// <summary>编辑器中加载的产品（由 ProductManager.SwitchProductAsync 设置）。</summary>
         private string _productName = "";
         public string ProductName { get => _productName; set => SetProperty(ref _productName, value); }
 
-        /// <summary>增删过流程（页签本身的修改记在各自的 IsDirty 上）。</summary>
+        /// <summary>增删过流程。</summary>
         private bool _tabsChanged;
 
         public bool HasUnsavedChanges => _tabsChanged || FlowTabs.Any(t => t.IsDirty);
 
-        /// <summary>运行器正在运行本产品时为 true（用于监视/锁定）。</summary>
         private bool _isMonitorAvailable;
         public bool IsMonitorAvailable { get => _isMonitorAvailable; private set => SetProperty(ref _isMonitorAvailable, value); }
 
@@ -86,7 +83,6 @@ namespace BelreTo.FlowEditor
                 && string.Equals(runner.RunProductName, ProductName, StringComparison.Ordinal);
         }
 
-        /// <summary>装入产品的流程（加载后视为未修改）。</summary>
         public void LoadFlows(string productName, IEnumerable<FlowModel> flows)
         {
             FlowTabs.Clear();
@@ -108,10 +104,8 @@ namespace BelreTo.FlowEditor
 
         private void RemoveFlow()
         {
-            if (SelectedTab == null) return;
-            int i = FlowTabs.IndexOf(SelectedTab);
             FlowTabs.Remove(SelectedTab);
-            SelectedTab = FlowTabs.Count == 0 ? null : FlowTabs[Math.Min(i, FlowTabs.Count - 1)];
+            SelectedTab = FlowTabs.LastOrDefault();
         }
 
         private void OnTabsChanged(object sender, NotifyCollectionChangedEventArgs e)

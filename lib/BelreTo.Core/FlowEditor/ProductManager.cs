@@ -8,19 +8,17 @@ namespace BelreTo.FlowEditor
     {
         public static ProductManager Instance { get; } = new ProductManager();
 
-        /// <summary>产品名中不允许的字符（按 Windows 文件名规则）。</summary>
+        /// <summary>按 Windows 文件名规则。</summary>
         private static readonly char[] InvalidNameChars = Path.GetInvalidFileNameChars().Union("\\/:*?\"<>|").ToArray();
 
         public event Action ProductListChanged;
         public event Action HomeFrameConfigChanged;
 
-        /// <summary>产品页正在编辑的产品。</summary>
         public string CurrentProductName { get; set; } = "";
 
-        /// <summary>运行器加载的产品（由 FlowRunner.LoadRunProduct 设置）。</summary>
+        /// <summary>由 FlowRunner.LoadRunProduct 设置。</summary>
         public string RunProductName { get; internal set; } = "";
 
-        /// <summary>当前内存中产品变量所属的产品。</summary>
         public string GlobalVarsOwnerProduct { get; private set; } = "";
 
         private static string ProductDir(string name) => Path.Combine(PathHelper.ProductsDir, name);
@@ -32,7 +30,6 @@ namespace BelreTo.FlowEditor
                 .OrderBy(n => n, StringComparer.Ordinal).ToList();
         }
 
-        /// <summary>名称非空、不含非法字符、且未被占用。</summary>
         private static bool IsFreeName(string name) =>
             !string.IsNullOrWhiteSpace(name) && name.IndexOfAny(InvalidNameChars) < 0 && !Directory.Exists(ProductDir(name));
 
@@ -42,7 +39,6 @@ namespace BelreTo.FlowEditor
         {
             if (!IsFreeName(name)) return false;
             Directory.CreateDirectory(ProductDir(name));
-            AppLogger.Info($"新建产品: {name}", nameof(ProductManager));
             ProductListChanged?.Invoke();
             return true;
         }
@@ -54,7 +50,6 @@ namespace BelreTo.FlowEditor
             if (CurrentProductName == oldName) CurrentProductName = newName;
             if (RunProductName == oldName) RunProductName = newName;
             if (GlobalVarsOwnerProduct == oldName) GlobalVarsOwnerProduct = newName;
-            AppLogger.Info($"产品重命名: {oldName} -> {newName}", nameof(ProductManager));
             ProductListChanged?.Invoke();
             return true;
         }
@@ -64,12 +59,11 @@ namespace BelreTo.FlowEditor
             if (!Exists(name)) return false;
             Directory.Delete(ProductDir(name), true);
             if (CurrentProductName == name) CurrentProductName = "";
-            AppLogger.Info($"删除产品: {name}", nameof(ProductManager));
             ProductListChanged?.Invoke();
             return true;
         }
 
-        /// <summary>产品的首页画面配置；没有 Meta.json 时为默认配置。</summary>
+        /// <summary>没有 Meta.json 时为默认配置。</summary>
         public ProductMeta GetHomeFrameConfig(string name)
         {
             var meta = string.IsNullOrEmpty(name) ? new ProductMeta() : JsonFile.Load<ProductMeta>(Path.Combine(ProductDir(name), "Meta.json"));
@@ -85,14 +79,12 @@ namespace BelreTo.FlowEditor
 
         public string GetGlobalVarsPath(string name) => Path.Combine(ProductDir(name), "GlobalVars.json");
 
-        /// <summary>把产品的变量读入内存（作为当前生效的产品变量）。</summary>
         public void LoadProductGlobalVars(string name)
         {
             GlobalVariableManager.Instance.LoadProductScoped(GetGlobalVarsPath(name));
             GlobalVarsOwnerProduct = name;
         }
 
-        /// <summary>把编辑器中的全部流程写入 Flows.json；失败时写日志并返回 false。</summary>
         public bool SaveAllFlows(string name, IEnumerable<FlowTab> tabs)
         {
             if (!Exists(name)) return false;
@@ -109,11 +101,9 @@ namespace BelreTo.FlowEditor
             }
         }
 
-        /// <summary>读取产品的全部流程；没有 Flows.json 时为空。</summary>
         public List<FlowModel> LoadFlows(string name) =>
             Exists(name) ? JsonFile.Load<List<FlowModel>>(Path.Combine(ProductDir(name), "Flows.json")) : new List<FlowModel>();
 
-        /// <summary>切换编辑器中的产品：读取流程装入 Shell（未修改状态）。</summary>
         public async Task SwitchProductAsync(string name, FlowEditorShellViewModel shell)
         {
             var flows = await Task.Run(() => LoadFlows(name));

@@ -29,45 +29,31 @@ namespace BelreTo.FlowEngine.Execution
 
         public void Record(bool ok)
         {
-            lock (_sync)
-            {
-                _total++;
-                if (ok) _ok++; else _ng++;
-            }
-            RaiseAll();
+            lock (_sync) { _total++; if (ok) _ok++; else _ng++; }
+            // 空名称：通知全部属性
+            RaisePropertyChanged("");
         }
 
         public void Reset()
         {
             lock (_sync) _total = _ok = _ng = 0;
-            RaiseAll();
-        }
-
-        private void RaiseAll()
-        {
-            RaisePropertyChanged(nameof(Total));
-            RaisePropertyChanged(nameof(Ok));
-            RaisePropertyChanged(nameof(Ng));
-            RaisePropertyChanged(nameof(Yield));
+            RaisePropertyChanged("");
         }
     }
 
-    /// <summary>流程运行器：循环执行运行产品的全部流程（采图、定位、移动、延时），并向产线发送心跳。</summary>
+    /// <summary>流程运行器：循环执行运行产品的全部流程，并向产线发送心跳。</summary>
     public class FlowRunner
     {
         public static FlowRunner Instance { get; } = new FlowRunner();
 
-        /// <summary>产线通讯（App 启动时注入）。</summary>
         public CommunicationService Communication { get; set; }
 
-        /// <summary>定位用的视觉取点（由视觉引擎提供）。</summary>
         public ICalibrationVisionProvider Vision { get; set; }
 
         public bool IsRunning { get; private set; }
 
         public string RunProductName => ProductManager.Instance.RunProductName;
 
-        /// <summary>运行产品或运行状态改变时触发。</summary>
         public event Action RunStateChanged;
 
         private List<FlowModel> _flows = new List<FlowModel>();
@@ -83,7 +69,6 @@ namespace BelreTo.FlowEngine.Execution
             pm.LoadProductGlobalVars(name);
             pm.RunProductName = name;
             ResultRegistry.RefreshGlobals();
-            AppLogger.Info($"运行产品: {name}（{_flows.Count} 个流程）", nameof(FlowRunner));
             RunStateChanged?.Invoke();
             return true;
         }
@@ -93,11 +78,7 @@ namespace BelreTo.FlowEngine.Execution
         {
             if (IsRunning) return;
             var flows = _flows;
-            if (flows.Count == 0)
-            {
-                AppLogger.Info("运行产品没有流程", nameof(FlowRunner));
-                return;
-            }
+            if (flows.Count == 0) return;
             var cts = new CancellationTokenSource();
             _cts = cts;
             SetRunning(true);
@@ -127,11 +108,10 @@ namespace BelreTo.FlowEngine.Execution
         private void SetRunning(bool running)
         {
             IsRunning = running;
-            AppLogger.Info(running ? "开始运行" : "停止运行", nameof(FlowRunner));
             RunStateChanged?.Invoke();
         }
 
-        /// <summary>逐步执行一个流程；某步失败则结束该流程并返回 false。</summary>
+        /// <summary>某步失败则结束该流程并返回 false。</summary>
         private async Task<bool> RunFlowAsync(FlowModel flow, List<CalibrationInfo> calibrations, CancellationToken token)
         {
             var main = ResultRegistry.Main._store;
@@ -149,8 +129,7 @@ namespace BelreTo.FlowEngine.Execution
                             image = FindCamera(step.Target).Grab() ?? throw Fail("采图失败");
                             break;
                         case FlowStepKind.Locate:
-                            if (image == null) throw Fail("没有图像");
-                            if (Vision == null) throw Fail("没有视觉取点工具");
+                            if (image == null || Vision == null) throw Fail("没有图像或视觉工具");
                             var cal = calibrations.FirstOrDefault(c => c.Name == step.Target) ?? throw Fail($"找不到标定: {step.Target}");
                             var m = cal.AffineTransformationMaterial;
                             if (m == null || m.Length < 6) throw Fail($"标定未完成: {step.Target}");
@@ -180,12 +159,10 @@ namespace BelreTo.FlowEngine.Execution
                 catch (Exception ex)
                 {
                     ResultRegistry.Debug._store[key] = "NG: " + ex.Message;
-                    main[$"{flow.Name}.Result"] = "NG";
-                    AppLogger.Info($"流程 {flow.Name} 第 {i + 1} 步 {step.Kind} 失败: {ex.Message}", nameof(FlowRunner));
+                    AppLogger.Info($"{key} 失败: {ex.Message}", nameof(FlowRunner));
                     return false;
                 }
             }
-            main[$"{flow.Name}.Result"] = "OK";
             return true;
         }
 
