@@ -23,9 +23,9 @@ namespace Prism.Ioc
         private readonly Dictionary<Type, object> _singletons = new Dictionary<Type, object>();
 
         /// <summary>导航名（视图类名）→ 视图类型与其视图模型类型（可为 null）。</summary>
-        public Dictionary<string, (Type View, Type ViewModel)> NavigationTargets { get; } = new Dictionary<string, (Type, Type)>();
+        internal Dictionary<string, (Type View, Type ViewModel)> NavigationTargets { get; } = new Dictionary<string, (Type, Type)>();
 
-        public void RegisterInstance(Type type, object instance) => _singletons[type] = instance;
+        internal void RegisterInstance(Type type, object instance) => _singletons[type] = instance;
 
         public void RegisterForNavigation<TView>() => NavigationTargets[typeof(TView).Name] = (typeof(TView), null);
 

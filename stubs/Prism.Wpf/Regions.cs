@@ -38,7 +38,7 @@ namespace Prism.Regions
         /// <summary>(区域, 导航名) → 已创建的视图，再次导航时复用。</summary>
         private readonly Dictionary<(string, string), object> _views = new Dictionary<(string, string), object>();
 
-        public RegionManager(SimpleContainer container) => _container = container;
+        internal RegionManager(SimpleContainer container) => _container = container;
 
         public void RequestNavigate(string regionName, string target, Action<NavigationResult> navigationCallback)
         {
