@@ -142,6 +142,15 @@ namespace BelreTo
 		{
 			return Container.Resolve<MainWindow>();
 		}
+
+        /// <summary>注册导航目标（ContentRegion 内切换的页面）</summary>
+        protected override void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterForNavigation<Views.HomeView>();
+            containerRegistry.RegisterForNavigation<Views.ProductView>();
+            containerRegistry.RegisterForNavigation<Views.SettingView, ViewModels.SettingViewModel>();
+            containerRegistry.RegisterForNavigation<Views.CalibrationView>();
+        }
         protected override void OnStartup(StartupEventArgs e)
         {
             // 必须最先执行：让原生 DLL 能找到依赖
