@@ -26,7 +26,7 @@ namespace BelreTo.Theme
         {
             Color color = DefaultAccent;
             try { if (!string.IsNullOrWhiteSpace(accentHex)) color = (Color)ColorConverter.ConvertFromString(accentHex); }
-            catch (FormatException) { }
+            catch (Exception) { }
             UpdateAccent(color);
         }
 
