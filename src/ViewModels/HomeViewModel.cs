@@ -179,9 +179,9 @@ namespace BelreTo.ViewModels
             ToggleThemeCommand = new DelegateCommand(() =>
             {
                 // Theme is flipped first, so IsDarkMode on the next line already reads the new
-                // state; the negation passes the old state to ApplyTheme.
+                // state, which is what ApplyTheme receives.
                 App.SystemConfig.Theme = IsDarkMode ? "Light" : "Dark";
-                ThemeManager.ApplyTheme(!IsDarkMode, App.SystemConfig.AccentColor);
+                ThemeManager.ApplyTheme(IsDarkMode, App.SystemConfig.AccentColor);
                 App.SaveSystemConfig();
                 RaisePropertyChanged(nameof(IsDarkMode));
                 RaisePropertyChanged(nameof(ThemeIcon));
