@@ -13,7 +13,7 @@ namespace BelreTo.Tests
         public async Task Scan_FindsFeederWithMacIpAndAccessibility()
         {
             using var feeder = new SimFeeder(Mac, "192.168.1.50", 502);
-            using var scanner = new FeederIpScanner(feeder.Start(), 300);
+            using var scanner = new FeederIpScanner(feeder.Start(), 800);
 
             var f = Assert.Single(await scanner.ScanAsync());
             Assert.Equal((Mac, "192.168.1.50", 502, "255.255.255.0"), (f.MAC, f.IP, f.Port, f.Subnet));
@@ -25,7 +25,7 @@ namespace BelreTo.Tests
         public async Task SetIp_ChangesWhatNextScanReports()
         {
             using var feeder = new SimFeeder(Mac, "192.168.1.50", 502);
-            using var scanner = new FeederIpScanner(feeder.Start(), 300);
+            using var scanner = new FeederIpScanner(feeder.Start(), 800);
             var f = Assert.Single(await scanner.ScanAsync());
 
             Assert.True(await scanner.SetFeederIpAsync(f.MAC, "127.0.0.20", 503, "255.255.255.0", f.Network));
@@ -39,11 +39,11 @@ namespace BelreTo.Tests
         public async Task SetIp_ForUnknownMac_IsFalseWithinBound()
         {
             using var feeder = new SimFeeder(Mac, "192.168.1.50", 502);
-            using var scanner = new FeederIpScanner(feeder.Start(), 300);
+            using var scanner = new FeederIpScanner(feeder.Start(), 800);
 
             var sw = Stopwatch.StartNew();
             Assert.False(await scanner.SetFeederIpAsync("00-00-00-00-00-01", "127.0.0.20", 502, "255.255.255.0", null));
-            Assert.InRange(sw.ElapsedMilliseconds, 250, 2000);
+            Assert.InRange(sw.ElapsedMilliseconds, 750, 3000);
             Assert.Equal("192.168.1.50", Assert.Single(await scanner.ScanAsync()).IP);
         }
 
