@@ -55,18 +55,15 @@ namespace Prism.Commands
     public class DelegateCommand<T> : DelegateCommandBase
     {
         private readonly Action<T> _execute;
-        private readonly Func<T, bool> _canExecute;
 
-        public DelegateCommand(Action<T> execute, Func<T, bool> canExecute = null)
+        public DelegateCommand(Action<T> execute)
         {
             _execute = execute ?? throw new ArgumentNullException(nameof(execute));
-            _canExecute = canExecute ?? (_ => true);
         }
 
-        public bool CanExecute(T parameter) => _canExecute(parameter);
         public void Execute(T parameter) => _execute(parameter);
 
-        protected override bool CanExecuteCore(object parameter) => CanExecute((T)parameter);
+        protected override bool CanExecuteCore(object parameter) => true;
         protected override void ExecuteCore(object parameter) => Execute((T)parameter);
     }
 }
