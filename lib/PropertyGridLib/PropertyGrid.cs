@@ -71,7 +71,7 @@ namespace PropertyGridLib
         /// <summary>按属性类型选编辑器：文本/数字→文本框，bool→复选框，枚举→下拉框，列表→表格，其他类→嵌套属性表。</summary>
         private FrameworkElement CreateEditor(object obj, PropertyInfo p)
         {
-            bool readOnly = p.SetMethod?.IsPublic != true;
+            bool readOnly = p.SetMethod?.IsPublic != true || p.GetCustomAttribute<ReadOnlyAttribute>()?.IsReadOnly == true;
             var binding = new Binding(p.Name) { Source = obj, Mode = readOnly ? BindingMode.OneWay : BindingMode.TwoWay };
             Type type = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
             FrameworkElement editor;
