@@ -253,7 +253,8 @@ namespace BelreTo.ViewModels
             EngineMainView = engine.GetMainView();
         }
 
-        private void OnProductListChanged() => RefreshProducts();
+        // 删除运行产品会清空运行产品名，运行按钮随之刷新
+        private void OnProductListChanged() { RefreshProducts(); RefreshRunState(); }
 
         private void InitAccentColors()
         {

@@ -145,4 +145,21 @@ public class ProductTests
         var main = ResultRegistry.Main._store;
         Assert.Equal(("L1", 3, 1.5), (main["Line"], main["Count"], main["Gain"]));
     }
+
+    [Fact]
+    public async Task DeletingTheRunProductUnloadsItFromTheRunner()
+    {
+        TestEnv.UseTempBase();
+        var pm = ProductManager.Instance;
+        pm.CreateProduct("P");
+        pm.SaveAllFlows("P", new[] { new FlowTab("F", new[] { new FlowStep { Kind = FlowStepKind.Delay, Value = 1 } }) });
+        Assert.True(FlowRunner.Instance.LoadRunProduct("P"));
+        RunStatistics.Instance.Reset();
+
+        Assert.True(pm.DeleteProduct("P"));
+        Assert.Equal(("", ""), (FlowRunner.Instance.RunProductName, pm.GlobalVarsOwnerProduct));
+        var run = FlowRunner.Instance.RunLoopAsync();
+        Assert.Same(run, await Task.WhenAny(run, Task.Delay(2000)));
+        Assert.Equal(0, RunStatistics.Instance.Total);
+    }
 }

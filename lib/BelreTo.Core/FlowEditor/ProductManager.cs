@@ -59,6 +59,8 @@ namespace BelreTo.FlowEditor
             if (!Exists(name)) return false;
             Directory.Delete(ProductDir(name), true);
             if (CurrentProductName == name) CurrentProductName = "";
+            if (RunProductName == name) RunProductName = "";
+            if (GlobalVarsOwnerProduct == name) GlobalVarsOwnerProduct = "";
             ProductListChanged?.Invoke();
             return true;
         }

@@ -73,10 +73,10 @@ namespace BelreTo.FlowEngine.Execution
             return true;
         }
 
-        /// <summary>一个周期接一个周期地运行，直到 Stop()。</summary>
+        /// <summary>一个周期接一个周期地运行，直到 Stop()；没有运行产品（如已删除）时不运行。</summary>
         public async Task RunLoopAsync()
         {
-            if (IsRunning) return;
+            if (IsRunning || string.IsNullOrEmpty(RunProductName)) return;
             var flows = _flows;
             if (flows.Count == 0) return;
             var cts = new CancellationTokenSource();
