@@ -1,8 +1,9 @@
-// Stand-in for a vibration feeder's network interface: a UDP responder on a loopback port answering FeederIpScanner's
-// discovery and set-IP-by-MAC requests.
+// Stand-in for a vibration feeder's network interface: a UDP responder on FeederIpScanner.DiscoveryPort of every local
+// IPv4 address (the port shared, so several stand-in feeders run on one machine) answering discovery and set-IP-by-MAC.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using BelreTo.Feeder.Network;
 
 namespace SimDevices
 {
@@ -22,12 +23,13 @@ namespace SimDevices
             Port = port;
         }
 
-        /// <summary>开始在 127.0.0.1 的空闲端口上应答，返回该端点。</summary>
-        public IPEndPoint Start()
+        /// <summary>开始在本机所有 IPv4 地址的 DiscoveryPort 上应答（与其他供料器共用该端口）。</summary>
+        public void Start()
         {
-            _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            _udp = new UdpClient();
+            _udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            _udp.Client.Bind(new IPEndPoint(IPAddress.Any, FeederIpScanner.DiscoveryPort));
             _ = Task.Run(ServeAsync);
-            return (IPEndPoint)_udp.Client.LocalEndPoint;
         }
 
         private async Task ServeAsync()

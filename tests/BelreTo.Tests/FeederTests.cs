@@ -5,46 +5,42 @@ using SimDevices;
 
 namespace BelreTo.Tests
 {
+    /// <summary>Feeders answer the scanner's subnet broadcast on the discovery port, as in SearchFeederWindow.</summary>
     public class FeederTests
     {
         private const string Mac = "00-1A-2B-3C-4D-5E";
 
         [Fact]
-        public async Task Scan_FindsFeederWithMacIpAndAccessibility()
+        public async Task ScanFindsFeederAndSetIpShowsInNextScan()
         {
-            using var feeder = new SimFeeder(Mac, "192.168.1.50", 502);
-            using var scanner = new FeederIpScanner(feeder.Start(), 800);
+            using var feeder = new SimFeeder(Mac, "198.51.100.50", 502);
+            feeder.Start();
+            using var scanner = new FeederIpScanner();
 
-            var f = Assert.Single(await scanner.ScanAsync());
-            Assert.Equal((Mac, "192.168.1.50", 502, "255.255.255.0"), (f.MAC, f.IP, f.Port, f.Subnet));
-            Assert.Equal(IPAddress.Loopback, f.Network.IPv4Address);
-            Assert.False(f.IsAccessible); // 192.168.1.x 与 127.0.0.x 不同网段
-        }
+            var f = Assert.Single(await scanner.ScanAsync(), x => x.MAC == Mac);
+            Assert.Equal(("198.51.100.50", 502, "255.255.255.0"), (f.IP, f.Port, f.Subnet));
+            Assert.False(f.IsAccessible);
 
-        [Fact]
-        public async Task SetIp_ChangesWhatNextScanReports()
-        {
-            using var feeder = new SimFeeder(Mac, "192.168.1.50", 502);
-            using var scanner = new FeederIpScanner(feeder.Start(), 800);
-            var f = Assert.Single(await scanner.ScanAsync());
+            var own = f.Network.IPv4Address.GetAddressBytes();
+            string ip = $"{own[0]}.{own[1]}.{own[2]}.20";
+            Assert.True(await scanner.SetFeederIpAsync(f.MAC, ip, 503, "255.255.255.0", f.Network));
 
-            Assert.True(await scanner.SetFeederIpAsync(f.MAC, "127.0.0.20", 503, "255.255.255.0", f.Network));
-
-            var g = Assert.Single(await scanner.ScanAsync());
-            Assert.Equal(("127.0.0.20", 503), (g.IP, g.Port));
+            var g = Assert.Single(await scanner.ScanAsync(), x => x.MAC == Mac);
+            Assert.Equal((ip, 503), (g.IP, g.Port));
             Assert.True(g.IsAccessible);
         }
 
         [Fact]
         public async Task SetIp_ForUnknownMac_IsFalseWithinBound()
         {
-            using var feeder = new SimFeeder(Mac, "192.168.1.50", 502);
-            using var scanner = new FeederIpScanner(feeder.Start(), 800);
+            using var feeder = new SimFeeder(Mac, "198.51.100.50", 502);
+            feeder.Start();
+            using var scanner = new FeederIpScanner();
 
             var sw = Stopwatch.StartNew();
-            Assert.False(await scanner.SetFeederIpAsync("00-00-00-00-00-01", "127.0.0.20", 502, "255.255.255.0", null));
-            Assert.InRange(sw.ElapsedMilliseconds, 750, 3000);
-            Assert.Equal("192.168.1.50", Assert.Single(await scanner.ScanAsync()).IP);
+            Assert.False(await scanner.SetFeederIpAsync("00-00-00-00-00-01", "198.51.100.20", 502, "255.255.255.0", null));
+            Assert.InRange(sw.ElapsedMilliseconds, 1400, 4000);
+            Assert.Equal("198.51.100.50", Assert.Single(await scanner.ScanAsync(), x => x.MAC == Mac).IP);
         }
 
         [Fact]

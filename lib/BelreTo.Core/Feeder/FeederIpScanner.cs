@@ -2,7 +2,7 @@
 //   搜索：  FEEDER?
 //   改 IP： FEEDER SETIP <MAC> <IP> <端口> <掩码>   （按 MAC 寻址，MAC 不符者不回应）
 //   回应：  FEEDER <MAC> <IP> <端口> <掩码>         （回给发送方；改 IP 后回新地址）
-// 默认向每个已启用 IPv4 网卡的子网广播；FeederIpScanner(target, ...) 只发往 target。
+// 向每个已启用 IPv4 网卡的子网广播。
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -35,19 +35,8 @@ namespace BelreTo.Feeder.Network
     {
         public const int DiscoveryPort = 48800;
 
-        private readonly IPEndPoint _target;
         private readonly TimeSpan _timeout = TimeSpan.FromMilliseconds(1500);
         private readonly CancellationTokenSource _life = new CancellationTokenSource();
-
-        /// <summary>向所有已启用的 IPv4 网卡广播。</summary>
-        public FeederIpScanner() { }
-
-        /// <summary>只询问 target，每次等待应答 timeoutMs。</summary>
-        public FeederIpScanner(IPEndPoint target, int timeoutMs)
-        {
-            _target = target;
-            _timeout = TimeSpan.FromMilliseconds(timeoutMs);
-        }
 
         /// <summary>在限定时间内收集应答（同一 MAC 只记一次）。</summary>
         public Task<List<FeederNetworkInfo>> ScanAsync() =>
@@ -131,29 +120,18 @@ namespace BelreTo.Feeder.Network
             };
         }
 
-        /// <summary>(本机网卡, 目的)：target 及通往它的网卡；或各网卡（network 非空时仅它）的子网广播。</summary>
-        private List<(NetworkAdapterInfo, IPEndPoint)> Channels(NetworkAdapterInfo network)
-        {
-            if (_target != null)
-            {
-                using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                probe.Connect(_target); // 不发送，只选出本机地址
-                var local = ((IPEndPoint)probe.LocalEndPoint).Address;
-                var adapter = Adapters(true).FirstOrDefault(a => a.IPv4Address.Equals(local))
-                              ?? new NetworkAdapterInfo { Name = "", IPv4Address = local, Mask = IPAddress.Broadcast };
-                return new() { (adapter, _target) };
-            }
-            return Adapters(false)
+        /// <summary>(本机网卡, 目的)：各网卡（network 非空时仅它）的子网广播。</summary>
+        private List<(NetworkAdapterInfo, IPEndPoint)> Channels(NetworkAdapterInfo network) =>
+            Adapters()
                 .Where(a => network == null || a.Name == network.Name)
                 .Select(a => (a, new IPEndPoint(Broadcast(a), DiscoveryPort)))
                 .ToList();
-        }
 
-        /// <summary>本机 IPv4 地址；all 为 false 时只取已启用的非回环网卡的。</summary>
-        private static IEnumerable<NetworkAdapterInfo> Adapters(bool all) =>
+        /// <summary>已启用的非回环网卡的 IPv4 地址。</summary>
+        private static IEnumerable<NetworkAdapterInfo> Adapters() =>
             NetworkInterface.GetAllNetworkInterfaces()
-                .Where(n => all || (n.OperationalStatus == OperationalStatus.Up
-                                    && n.NetworkInterfaceType != NetworkInterfaceType.Loopback))
+                .Where(n => n.OperationalStatus == OperationalStatus.Up
+                            && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                 .SelectMany(n => n.GetIPProperties().UnicastAddresses
                     .Where(u => u.Address.AddressFamily == AddressFamily.InterNetwork)
                     .Select(u => new NetworkAdapterInfo { Name = n.Name, IPv4Address = u.Address, Mask = u.IPv4Mask }));
