@@ -150,6 +150,7 @@ namespace BelreTo
             containerRegistry.RegisterForNavigation<Views.ProductView>();
             containerRegistry.RegisterForNavigation<Views.SettingView, ViewModels.SettingViewModel>();
             containerRegistry.RegisterForNavigation<Views.CalibrationView>();
+            containerRegistry.RegisterForNavigation<Views.StatisticsView>();
         }
         protected override void OnStartup(StartupEventArgs e)
         {
