@@ -16,6 +16,8 @@ namespace BelreTo.Views
             Loaded += (s, e) => {
                 ThemeManager.ThemeChanged += App_ThemeChanged;
                 FlowRunner.Instance.RunStateChanged += OnRunStateChanged;
+                // 离开首页期间在别处改的主题/配色，回到首页时补上
+                App_ThemeChanged();
             };
             Unloaded += (s, e) => {
                 ThemeManager.ThemeChanged -= App_ThemeChanged;
