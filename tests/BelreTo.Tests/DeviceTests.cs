@@ -97,16 +97,21 @@ namespace BelreTo.Tests
             var mgr = new MotionManager();
             Assert.Contains("Sim", mgr.DevicePluginManager.Factories.Keys);
 
-            mgr.Add(new MotionDeviceConfig { Name = "卡1", AdapterKey = "Sim", AxisCount = 4 });
-            var card = mgr.Devices["卡1"];
-            Assert.True(card.IsConnected);
+            // 两张同名的卡各有其设备
+            var first = new MotionDeviceConfig { Name = "卡1", AdapterKey = "Sim", AxisCount = 4 };
+            var second = new MotionDeviceConfig { Name = "卡1", AdapterKey = "Sim", AxisCount = 4 };
+            mgr.Add(first);
+            mgr.Add(second);
+            var cards = new[] { mgr.Devices[first], mgr.Devices[second] };
+            Assert.NotSame(cards[0], cards[1]);
+            Assert.All(cards, c => Assert.True(c.IsConnected));
             mgr.CloseAll();
-            Assert.False(card.IsConnected);
+            Assert.All(cards, c => Assert.False(c.IsConnected));
             Assert.Empty(mgr.Devices);
 
             var restarted = new MotionManager();
-            Assert.Equal("卡1", Assert.Single(restarted.Cards).Name);
-            Assert.True(restarted.Devices["卡1"].IsConnected);
+            Assert.Equal(new[] { "卡1", "卡1" }, restarted.Cards.Select(c => c.Name));
+            Assert.All(restarted.Cards, c => Assert.True(restarted.Devices[c].IsConnected));
             restarted.CloseAll();
         }
 

@@ -20,7 +20,7 @@ namespace BelreTo.Core
                 list.Add((r.Name, "机器人", RobotManager.Instance.IsConnected(r.Id)));
             var motion = MotionManager.Instance;
             foreach (var card in motion.Cards.ToList())
-                list.Add((card.Name, "运动控制卡", motion.Devices.TryGetValue(card.Name, out var d) && d.IsConnected));
+                list.Add((card.Name, "运动控制卡", motion.Devices.TryGetValue(card, out var d) && d.IsConnected));
             if (Communication.IsConfigured)
                 list.Add((Communication.Name, "通讯", Communication.IsConnected));
             return list;

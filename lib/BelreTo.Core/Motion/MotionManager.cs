@@ -18,7 +18,7 @@ namespace BelreTo.Motion
         }
     }
 
-    /// <summary>运动控制卡管理：卡配置（MotionCards.json）与已打开的设备（按卡名）。</summary>
+    /// <summary>运动控制卡管理：卡配置（MotionCards.json）与已打开的设备（按卡配置，同名的卡各有其设备）。</summary>
     public class MotionManager
     {
         public static MotionManager Instance { get; } = new MotionManager();
@@ -27,7 +27,7 @@ namespace BelreTo.Motion
 
         public DevicePluginManager DevicePluginManager { get; } = new DevicePluginManager();
         public List<MotionDeviceConfig> Cards { get; }
-        public Dictionary<string, IMotionDevice> Devices { get; } = new Dictionary<string, IMotionDevice>();
+        public Dictionary<MotionDeviceConfig, IMotionDevice> Devices { get; } = new Dictionary<MotionDeviceConfig, IMotionDevice>();
 
         /// <summary>读取已保存的卡并逐一打开。</summary>
         public MotionManager()
@@ -54,7 +54,7 @@ namespace BelreTo.Motion
             try
             {
                 var device = factory.Create(card);
-                Devices[card.Name] = device;
+                Devices[card] = device;
                 if (!device.Open()) AppLogger.Info($"运动控制卡打开失败: {card.Name}", "Motion");
             }
             catch (Exception ex)
