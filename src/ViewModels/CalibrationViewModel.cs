@@ -106,8 +106,9 @@ namespace BelreTo.ViewModels
                     if (provider != null && !string.IsNullOrEmpty(value.VisionToolRef))
                     {
                         // A missing or unreadable tool file must not stop the calibration from
-                        // loading, so failures are swallowed and the status still reports success.
-                        try { provider.LoadTool(value.VisionToolRef); } catch { }
+                        // loading; the status then reports the tool failure instead of success.
+                        try { provider.LoadTool(value.VisionToolRef); }
+                        catch (Exception ex) { SetStatus($"已加载标定：{value.Name}，视觉工具加载失败：{ex.Message}"); return; }
                     }
                     SetStatus($"已加载标定：{value.Name}");
                 }
@@ -203,22 +204,22 @@ namespace BelreTo.ViewModels
         private DelegateCommand _TeachCenterCommand;
 
         public DelegateCommand TeachCenterCommand =>
-            _TeachCenterCommand ?? (_TeachCenterCommand = new DelegateCommand(async () => await TeachPointAsync(p => Calib.CenterPoint = p, "中心点")));
+            _TeachCenterCommand ?? (_TeachCenterCommand = new DelegateCommand(async () => await RunGuarded(() => TeachPointAsync(p => Calib.CenterPoint = p, "中心点"))));
 
         private DelegateCommand _TeachHomeCommand;
 
         public DelegateCommand TeachHomeCommand =>
-            _TeachHomeCommand ?? (_TeachHomeCommand = new DelegateCommand(async () => await TeachPointAsync(p => Calib.HomePoint = p, "待机点")));
+            _TeachHomeCommand ?? (_TeachHomeCommand = new DelegateCommand(async () => await RunGuarded(() => TeachPointAsync(p => Calib.HomePoint = p, "待机点"))));
 
         private DelegateCommand _TeachMarkCommand;
 
         public DelegateCommand TeachMarkCommand =>
-            _TeachMarkCommand ?? (_TeachMarkCommand = new DelegateCommand(async () => await TeachPointAsync(p => Calib.MarkPoint = p, "Mark点")));
+            _TeachMarkCommand ?? (_TeachMarkCommand = new DelegateCommand(async () => await RunGuarded(() => TeachPointAsync(p => Calib.MarkPoint = p, "Mark点"))));
 
         private DelegateCommand<bool?> _gripperCommand;
 
         public DelegateCommand<bool?> GripperCommand =>
-            _gripperCommand ?? (_gripperCommand = new DelegateCommand<bool?>(async v => await GripperAsync(v == true)));
+            _gripperCommand ?? (_gripperCommand = new DelegateCommand<bool?>(async v => await RunGuarded(() => GripperAsync(v == true))));
 
         private DelegateCommand _RunTcpCommand;
 
@@ -292,12 +293,20 @@ namespace BelreTo.ViewModels
             Cameras.Clear();
             foreach (var c in _cameraManager.GetAllCameraInfos()) Cameras.Add(c);
 
-            // An empty id means no device was ever chosen, so the current selection is left as is;
-            // an id not in the list sets the selection to null.
+            // An empty id means no device was ever chosen, so the current selection is left as is
+            // and written into the calibration; an id not in the list sets the selection to null.
+            // A missing camera is cleared through the field, so the setter keeps the calibration's
+            // own camera id and name.
             if (Calib.RobotId != Guid.Empty)
                 SelectedRobot = Robots.FirstOrDefault(x => x.Id == Calib.RobotId);
+            else if (SelectedRobot != null) Calib.RobotId = SelectedRobot.Id;
             if (Calib.CameraID != Guid.Empty)
-                SelectedCamera = Cameras.FirstOrDefault(x => x.Id == Calib.CameraID);
+            {
+                var camera = Cameras.FirstOrDefault(x => x.Id == Calib.CameraID);
+                if (camera != null) SelectedCamera = camera;
+                else { _SelectedCamera = null; RaisePropertyChanged(nameof(SelectedCamera)); }
+            }
+            else if (SelectedCamera != null) { Calib.CameraID = SelectedCamera.Id; Calib.CameraName = SelectedCamera.CameraName; }
         }
 
         /// <summary>
