@@ -232,6 +232,10 @@ namespace BelreTo.ViewModels
                 await Task.Yield();
                 await ProductManager.Instance.SwitchProductAsync(productName, ShellVm);
             }
+            catch (System.Exception ex)
+            {
+                DialogHelper.ShowError($"产品 \"{productName}\" 加载失败", ex);
+            }
             finally
             {
                 IsProductLoading = false;
@@ -257,10 +261,13 @@ namespace BelreTo.ViewModels
             if (!choice.HasValue)
                 return false;
 
-            // Yes saves first. For both Yes and No the switch then goes ahead, whatever the save
-            // result.
+            // Yes saves first; a failed save leaves the flows unsaved and keeps the current product.
+            // No switches without saving.
             if (choice.Value)
+            {
                 SaveProduct();
+                if (ShellVm.HasUnsavedChanges) return false;
+            }
 
             return true;
         }
@@ -321,9 +328,12 @@ namespace BelreTo.ViewModels
             if (ProductManager.Instance.RenameProduct(SelectedProduct, newName))
             {
                 RefreshProducts();
-                // The field still holds the old name here, so this is treated as a product switch
-                // and can trigger the unsaved-changes prompt.
+                // Same product under a new name: selected silently (no prompt, no reload), so unsaved
+                // flows stay in the editor and are saved under the new name.
+                _isInitializing = true;
                 SelectedProduct = newName;
+                _isInitializing = false;
+                ShellVm.ProductName = newName;
             }
             else
             {
