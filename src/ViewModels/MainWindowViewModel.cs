@@ -236,8 +236,8 @@ namespace BelreTo.ViewModels
         private void Navigate(string viewName)
         {
             if (string.IsNullOrEmpty(viewName)) return;
-            // Navigation reports its outcome in a callback; failures are only logged and the
-            // region keeps the previous page.
+            // Navigation reports its outcome in a callback; on failure it is logged, the region
+            // keeps the previous page and the highlight returns to it, so a retry navigates again.
             _regionManager.RequestNavigate("ContentRegion", viewName, r =>
             {
                 if (r.Result != true)
@@ -253,11 +253,9 @@ namespace BelreTo.ViewModels
                     AppLogger.Error("导航到 " + viewName + " 失败，内容区保持原页面 | " +
                                     "根因: " + rootCause?.Message, r.Error, "Navigation");
                 }
+                else CurrentView = viewName;
+                SyncNavSelection();
             });
-            // CurrentView and the nav highlight update right away, before the result is known, so
-            // they change even when navigation later fails.
-            CurrentView = viewName;
-            SyncNavSelection();
         }
 
         private void SyncNavSelection()
@@ -307,7 +305,7 @@ namespace BelreTo.ViewModels
 
         private void UpdateSystemInfo()
         {
-            var process = Process.GetCurrentProcess();
+            using var process = Process.GetCurrentProcess();
             // Private bytes divided twice by 1024 with integer division, e.g. 157286400 bytes
             // shows as 150 MB.
             MemoryUsage = L10n.F("内存: {0} MB", process.PrivateMemorySize64 / 1024 / 1024);
