@@ -133,10 +133,11 @@ namespace BelreTo
 
         /// <summary>
         /// OrdinalIgnoreCase matches Windows file names and assembly simple names, which are
-        /// case-insensitive.
+        /// case-insensitive. Concurrent, because resolution can run on the UI and background
+        /// threads at once.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, System.Reflection.Assembly> _resolvedCache
-            = new System.Collections.Generic.Dictionary<string, System.Reflection.Assembly>(System.StringComparer.OrdinalIgnoreCase);
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Reflection.Assembly> _resolvedCache
+            = new System.Collections.Concurrent.ConcurrentDictionary<string, System.Reflection.Assembly>(System.StringComparer.OrdinalIgnoreCase);
 
         protected override Window CreateShell()
 		{
@@ -260,11 +261,11 @@ namespace BelreTo
                     string json = System.IO.File.ReadAllText(configPath);
                     var cfg = System.Text.Json.JsonSerializer.Deserialize<SystemConfiguration>(json);
                     // JSON "null" deserializes to null, so defaults are used. A missing file keeps
-                    // the existing default instance, and a parse error resets to defaults.
+                    // the existing default instance, and a parse error is logged and resets to defaults.
                     SystemConfig = cfg ?? new SystemConfiguration();
                 }
             }
-            catch { SystemConfig = new SystemConfiguration(); }
+            catch (Exception ex) { AppLogger.Error("系统配置读取失败，使用默认配置", ex, "App"); SystemConfig = new SystemConfiguration(); }
             // These steps run even after a failed read, so logging, fonts and theme always get a
             // non-null config.
             BelreTo.Logging.PluginLogger.Configure(SystemConfig.PluginLog);

@@ -120,13 +120,13 @@ public partial class ProductView : UserControl
             {
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut }
             };
-            // The animation holds Width after it ends and takes precedence over the plain
-            // assignment in the non-animated branch, which only shows once no animation holds the
-            // property.
+            // The animation holds Width after it ends and takes precedence over a plain
+            // assignment, so the non-animated branch removes it first.
             SidebarPanel.BeginAnimation(FrameworkElement.WidthProperty, widthAnim);
         }
         else
         {
+            SidebarPanel.BeginAnimation(FrameworkElement.WidthProperty, null);
             SidebarPanel.Width = targetWidth;
         }
 
@@ -155,7 +155,9 @@ public partial class ProductView : UserControl
             {
                 SidebarExpanded.Visibility = Visibility.Collapsed;
                 SidebarCollapsed.Visibility = Visibility.Visible;
-                // Opacity is reset to 1 in case an earlier animated toggle left it at 0.
+                // Opacity is reset to 1 in case an earlier animated toggle left it at 0; the held
+                // fade-out is removed first, or it would keep the opacity at 0.
+                SidebarCollapsed.BeginAnimation(OpacityProperty, null);
                 SidebarCollapsed.Opacity = 1;
             }
         }
@@ -179,6 +181,7 @@ public partial class ProductView : UserControl
             {
                 SidebarCollapsed.Visibility = Visibility.Collapsed;
                 SidebarExpanded.Visibility = Visibility.Visible;
+                SidebarExpanded.BeginAnimation(OpacityProperty, null);
                 SidebarExpanded.Opacity = 1;
             }
         }

@@ -63,6 +63,8 @@ public partial class SearchDeviceWindow : HandyControl.Controls.Window
 
     private async void Search_Click(object sender, RoutedEventArgs e)
     {
+        // A search already running (shown by the indicator) is not started twice.
+        if (LoadingIndicator.Visibility == Visibility.Visible) return;
         if (BrandComboBox.SelectedValue == null)
         {
             StatusText.Text = "请先选择相机品牌";

@@ -36,6 +36,8 @@ public partial class SearchFeederWindow : HandyControl.Controls.Window
 
     private async Task ScanAsync()
     {
+        // A scan already running (shown by the indicator) is not started twice.
+        if (LoadingIndicator.Visibility == Visibility.Visible) return;
         LoadingIndicator.Visibility = Visibility.Visible;
         StatusText.Text = "正在搜索 Feeder...";
         _results.Clear();
