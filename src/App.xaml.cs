@@ -57,8 +57,8 @@ namespace BelreTo
                 if (_resolvedCache.TryGetValue(assemblyName, out cached))
                     return cached;
                 // 优先运行根目录
-                var as1 = TryFindAssembly(RuntimeDir, assemblyName);
-                if (as1 != null) { _resolvedCache[assemblyName] = as1; return as1; }
+                var fromRuntime = TryFindAssembly(RuntimeDir, assemblyName);
+                if (fromRuntime != null) { _resolvedCache[assemblyName] = fromRuntime; return fromRuntime; }
                 // 兜底：在 exe 目录下定位同名 .dll
                 var probe = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, assemblyName + ".dll");
                 if (System.IO.File.Exists(probe))
@@ -162,10 +162,9 @@ namespace BelreTo
             System.AppDomain.CurrentDomain.AssemblyResolve += new System.ResolveEventHandler(CurrentDomain_AssemblyResolve);
 
             // 加载插件目录中的插件装配
-            string missingZdll = PathHelper.PluginsDir;
             // Plugins load after AssemblyResolve is hooked, so their dependencies can be found
             // through it.
-            PluginLoader.Instance.LoadFrom(missingZdll);
+            PluginLoader.Instance.LoadFrom(PathHelper.PluginsDir);
 
             // The config must load before localization and engine selection, which read
             // SystemConfig.Language and SystemConfig.Vision.EngineName.
@@ -322,8 +321,7 @@ namespace BelreTo
         /// </summary>
         private static void SyncPropertyGridLanguage()
         {
-            string lang = GlobalLocalizationManager.Instance.CurrentLanguage;
-            LocalizationManager.CurrentCulture = lang;
+            LocalizationManager.CurrentCulture = GlobalLocalizationManager.Instance.CurrentLanguage;
         }
 
         /// <summary>把系统配置中的字号/尺寸与标题写入应用资源</summary>
