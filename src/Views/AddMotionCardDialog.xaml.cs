@@ -19,11 +19,11 @@ namespace BelreTo.Views
         #endregion
 
 
-        public AddMotionCardDialog(MotionManager motionManage)
+        public AddMotionCardDialog(MotionManager motionManager)
         {
             InitializeComponent();
 
-            cbBrand.ItemsSource = motionManage.DevicePluginManager.Factories;
+            cbBrand.ItemsSource = motionManager.DevicePluginManager.Factories;
             cbBrand.DisplayMemberPath = "Key";
             cbBrand.SelectedValuePath = "Value";
         }
