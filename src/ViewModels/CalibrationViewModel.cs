@@ -352,8 +352,7 @@ namespace BelreTo.ViewModels
             // 标定特征提取：由视觉引擎完成
             var r = await provider.FindCalibPoint(img);
             // Size is taken after undistortion, so it reports the image the point was found in.
-            int w = img.Width, h = img.Height;
-            return (r.success, r.pixelX, r.pixelY, r.angle, w, h);
+            return (r.success, r.pixelX, r.pixelY, r.angle, img.Width, img.Height);
         }
 
         /// <summary>
@@ -416,8 +415,8 @@ namespace BelreTo.ViewModels
 
             _cts = new CancellationTokenSource();
             var r = await _calibService.CalibrateUncalibratedCameraTool(Calib, robot, _cts.Token);
-            SetStatus(r.Item1
-                ? $"工具坐标标定完成：Tool=({r.Item3:F3}, {r.Item4:F3}) 像素比例=({r.Item5:F5}, {r.Item6:F5}) mm/px"
+            SetStatus(r.ok
+                ? $"工具坐标标定完成：Tool=({r.toolX:F3}, {r.toolY:F3}) 像素比例=({r.scaleX:F5}, {r.scaleY:F5}) mm/px"
                 : "工具坐标标定失败");
         }
 
@@ -428,13 +427,13 @@ namespace BelreTo.ViewModels
 
             _cts = new CancellationTokenSource();
             var r = await _calibService.AutoNinePointCalibration(Calib, robot, _cts.Token);
-            if (!r.Item1) { SetStatus("九点标定失败"); return; }
+            if (!r.ok) { SetStatus("九点标定失败"); return; }
 
             // Copied into an array so the stored matrix does not share the result's sequence.
-            Calib.AffineTransformationMaterial = r.Item2.ToArray();   // 保存仿射矩阵
-            Calib.CalibPoints = new ObservableCollection<BelreTo.Robot.Models.Robot.RobotPixelPoint>(r.Item3);
-            Calib.CalibrationResult = r.Item4;
-            SetStatus($"九点标定完成：RMS={r.Item4.RMS:F4} mm 最大误差={r.Item4.MaxErrorValue:F4} mm 旋转={r.Item4.Rotate:F3}°");
+            Calib.AffineTransformationMaterial = r.affine.ToArray();   // 保存仿射矩阵
+            Calib.CalibPoints = new ObservableCollection<BelreTo.Robot.Models.Robot.RobotPixelPoint>(r.points);
+            Calib.CalibrationResult = r.result;
+            SetStatus($"九点标定完成：RMS={r.result.RMS:F4} mm 最大误差={r.result.MaxErrorValue:F4} mm 旋转={r.result.Rotate:F3}°");
         }
 
         private async Task RunVerifyAsync()
@@ -447,10 +446,10 @@ namespace BelreTo.ViewModels
 
             _cts = new CancellationTokenSource();
             var r = await _calibService.ExecuteCalibrationValidation(Calib, robot, _cts.Token);
-            if (!r.Item1) { SetStatus("验证失败"); return; }
+            if (!r.ok) { SetStatus("验证失败"); return; }
 
-            Calib.CalibrationTestResult = r.Item2;
-            SetStatus($"验证完成：RMSE=({r.Item2.RMSEX:F4}, {r.Item2.RMSEY:F4}) mm");
+            Calib.CalibrationTestResult = r.result;
+            SetStatus($"验证完成：RMSE=({r.result.RMSEX:F4}, {r.result.RMSEY:F4}) mm");
         }
         #endregion
 

@@ -290,15 +290,15 @@ namespace BelreTo.ViewModels
             {
                 DeviceStatusItems.Clear();
                 foreach (var s in statuses)
-                    DeviceStatusItems.Add(new DeviceStatusItem { Name = s.Item1, Category = L10n.T(s.Item2), IsConnected = s.Item3 });
+                    DeviceStatusItems.Add(new DeviceStatusItem { Name = s.Name, Category = L10n.T(s.Category), IsConnected = s.IsConnected });
             }
             else
             {
                 for (int i = 0; i < statuses.Count; i++)
                 {
-                    DeviceStatusItems[i].Name = statuses[i].Item1;
-                    DeviceStatusItems[i].Category = L10n.T(statuses[i].Item2);
-                    DeviceStatusItems[i].IsConnected = statuses[i].Item3;
+                    DeviceStatusItems[i].Name = statuses[i].Name;
+                    DeviceStatusItems[i].Category = L10n.T(statuses[i].Category);
+                    DeviceStatusItems[i].IsConnected = statuses[i].IsConnected;
                 }
             }
         }

@@ -56,18 +56,18 @@ namespace BelreTo.Tests
         {
             var (svc, calib, robot) = Cell();
             var r = await svc.AutoNinePointCalibration(calib, robot, CancellationToken.None);
-            Assert.True(r.Item1);
-            Assert.Equal(9, r.Item3.Count);
-            Assert.True(r.Item4.RMS < 0.02, $"RMS {r.Item4.RMS}");
-            Assert.True(r.Item4.MaxErrorValue >= r.Item4.RMS);
-            Assert.Equal(SimCell.CameraRotationDeg, r.Item4.Rotate, 0.02);
-            Assert.Equal(1 / SimCell.PixelsPerMm, Math.Sqrt(r.Item2[0] * r.Item2[0] + r.Item2[3] * r.Item2[3]), 0.001);
+            Assert.True(r.ok);
+            Assert.Equal(9, r.points.Count);
+            Assert.True(r.result.RMS < 0.02, $"RMS {r.result.RMS}");
+            Assert.True(r.result.MaxErrorValue >= r.result.RMS);
+            Assert.Equal(SimCell.CameraRotationDeg, r.result.Rotate, 0.02);
+            Assert.Equal(1 / SimCell.PixelsPerMm, Math.Sqrt(r.affine[0] * r.affine[0] + r.affine[3] * r.affine[3]), 0.001);
             Assert.False(SimCell.Holding);
 
-            calib.AffineTransformationMaterial = r.Item2.ToArray();
+            calib.AffineTransformationMaterial = r.affine.ToArray();
             var v = await svc.ExecuteCalibrationValidation(calib, robot, CancellationToken.None);
-            Assert.True(v.Item1);
-            Assert.True(v.Item2.RMSEX < 0.03 && v.Item2.RMSEY < 0.03, $"RMSE {v.Item2.RMSEX} {v.Item2.RMSEY}");
+            Assert.True(v.ok);
+            Assert.True(v.result.RMSEX < 0.03 && v.result.RMSEY < 0.03, $"RMSE {v.result.RMSEX} {v.result.RMSEY}");
             // Back at P0 and the block let go there.
             Assert.Equal(SimCell.ViewCenterX, SimCell.Flange.X, 6);
             Assert.False(SimCell.Holding);
@@ -80,13 +80,13 @@ namespace BelreTo.Tests
             calib.P0Mode = CalibTechP0Mode.CurrentPosition;
             await robot.MoveToAsync(new RPoint { X = SimCell.ViewCenterX - 10, Y = SimCell.ViewCenterY + 5, U = 30 }, 20);
             var r = await svc.CalibrateUncalibratedCameraTool(calib, robot, CancellationToken.None);
-            Assert.True(r.Item1);
+            Assert.True(r.ok);
             double a = 30 * Math.PI / 180;
-            Assert.Equal(SimCell.ToolX * Math.Cos(a) - SimCell.ToolY * Math.Sin(a), r.Item3, 0.05);
-            Assert.Equal(SimCell.ToolX * Math.Sin(a) + SimCell.ToolY * Math.Cos(a), r.Item4, 0.05);
-            Assert.Equal(1 / SimCell.PixelsPerMm, r.Item5, 0.001);
-            Assert.Equal(1 / SimCell.PixelsPerMm, r.Item6, 0.001);
-            Assert.Same(r.Item2, calib.Tool);
+            Assert.Equal(SimCell.ToolX * Math.Cos(a) - SimCell.ToolY * Math.Sin(a), r.toolX, 0.05);
+            Assert.Equal(SimCell.ToolX * Math.Sin(a) + SimCell.ToolY * Math.Cos(a), r.toolY, 0.05);
+            Assert.Equal(1 / SimCell.PixelsPerMm, r.scaleX, 0.001);
+            Assert.Equal(1 / SimCell.PixelsPerMm, r.scaleY, 0.001);
+            Assert.Same(r.tool, calib.Tool);
             Assert.Equal(30, SimCell.Flange.U, 6);
             Assert.False(SimCell.Holding);
         }
@@ -98,22 +98,22 @@ namespace BelreTo.Tests
             calib.AffineTransformationMaterial = new double[] { 0.25, 0, 150, 0, 0.25, -25 };
             // No exposure: a black image, so no mark is found.
             calib.ExposureTime = 0;
-            Assert.False((await svc.CalibrateUncalibratedCameraTool(calib, robot, CancellationToken.None)).Item1);
+            Assert.False((await svc.CalibrateUncalibratedCameraTool(calib, robot, CancellationToken.None)).ok);
             Assert.False(SimCell.Holding);
-            Assert.False((await svc.AutoNinePointCalibration(calib, robot, CancellationToken.None)).Item1);
+            Assert.False((await svc.AutoNinePointCalibration(calib, robot, CancellationToken.None)).ok);
             Assert.False(SimCell.Holding);
-            Assert.False((await svc.ExecuteCalibrationValidation(calib, robot, CancellationToken.None)).Item1);
+            Assert.False((await svc.ExecuteCalibrationValidation(calib, robot, CancellationToken.None)).ok);
             Assert.False(SimCell.Holding);
 
             calib.ExposureTime = 5000;
             var cancelled = new CancellationTokenSource();
             cancelled.Cancel();
-            Assert.False((await svc.AutoNinePointCalibration(calib, robot, cancelled.Token)).Item1);
+            Assert.False((await svc.AutoNinePointCalibration(calib, robot, cancelled.Token)).ok);
             robot.Disconnect();
-            Assert.False((await svc.AutoNinePointCalibration(calib, robot, CancellationToken.None)).Item1);
+            Assert.False((await svc.AutoNinePointCalibration(calib, robot, CancellationToken.None)).ok);
 
             var (refusing, calib2, robot2) = Cell(prompt: false);
-            Assert.False((await refusing.CalibrateUncalibratedCameraTool(calib2, robot2, CancellationToken.None)).Item1);
+            Assert.False((await refusing.CalibrateUncalibratedCameraTool(calib2, robot2, CancellationToken.None)).ok);
             Assert.False(SimCell.Holding);
         }
 

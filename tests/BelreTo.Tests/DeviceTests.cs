@@ -130,7 +130,7 @@ namespace BelreTo.Tests
             Assert.Contains(("状态相机", "相机", false), statuses);
             Assert.Contains(("状态机器人", "机器人", false), statuses);
             Assert.Contains(("状态卡", "运动控制卡", true), statuses);
-            Assert.Equal(CoreManager.Communication.IsConfigured, statuses.Any(s => s.Item2 == "通讯"));
+            Assert.Equal(CoreManager.Communication.IsConfigured, statuses.Any(s => s.Category == "通讯"));
             Assert.False(CameraManager.Instance.IsOpen(cam.Id));
             Assert.False(RobotManager.Instance.IsConnected(robot.Id));
 

@@ -69,8 +69,8 @@ public class FlowRunnerTests
             PromptPlaceCalibrationBlockCallback = () => Task.FromResult(true),
         };
         var nine = await svc.AutoNinePointCalibration(calib, robot, CancellationToken.None);
-        Assert.True(nine.Item1);
-        calib.AffineTransformationMaterial = nine.Item2;
+        Assert.True(nine.ok);
+        calib.AffineTransformationMaterial = nine.affine;
         new CalibrationStore().AddOrUpdateCalibration(calib);
 
         // Block let go at (270, 62); the robot moves away.

@@ -11,9 +11,9 @@ namespace BelreTo.Core
         public static CommunicationService Communication { get; } = new CommunicationService();
 
         /// <summary>(名称, 类别, 是否已连接)：每台相机、机器人、运动控制卡，以及已配置的通讯链接。</summary>
-        public static List<(string, string, bool)> GetAllDeviceStatuses()
+        public static List<(string Name, string Category, bool IsConnected)> GetAllDeviceStatuses()
         {
-            var list = new List<(string, string, bool)>();
+            var list = new List<(string Name, string Category, bool IsConnected)>();
             foreach (var c in CameraManager.Instance.GetAllCameraInfos())
                 list.Add((c.CameraName, "相机", CameraManager.Instance.IsOpen(c.Id)));
             foreach (var r in RobotManager.Instance.GetAllRobotInfos())

@@ -65,14 +65,14 @@ namespace BelreTo.Feeder.Network
         #region 收发
 
         /// <summary>经由每个通道发出请求，收集应答直到超时、释放或 done 成立。</summary>
-        private async Task<List<FeederNetworkInfo>> ExchangeAsync(string request, List<(NetworkAdapterInfo, IPEndPoint)> channels,
+        private async Task<List<FeederNetworkInfo>> ExchangeAsync(string request, List<(NetworkAdapterInfo Adapter, IPEndPoint To)> channels,
             Func<FeederNetworkInfo, bool> done)
         {
             var found = new List<FeederNetworkInfo>();
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(_life.Token);
             cts.CancelAfter(_timeout);
             byte[] data = Encoding.ASCII.GetBytes(request);
-            await Task.WhenAll(channels.Select(ch => ExchangeOnAsync(data, ch.Item1, ch.Item2, found, done, cts)));
+            await Task.WhenAll(channels.Select(ch => ExchangeOnAsync(data, ch.Adapter, ch.To, found, done, cts)));
             return found;
         }
 
@@ -121,7 +121,7 @@ namespace BelreTo.Feeder.Network
         }
 
         /// <summary>(本机网卡, 目的)：各网卡（network 非空时仅它）的子网广播。</summary>
-        private List<(NetworkAdapterInfo, IPEndPoint)> Channels(NetworkAdapterInfo network) =>
+        private List<(NetworkAdapterInfo Adapter, IPEndPoint To)> Channels(NetworkAdapterInfo network) =>
             Adapters()
                 .Where(a => network == null || a.Name == network.Name)
                 .Select(a => (a, new IPEndPoint(Broadcast(a), DiscoveryPort)))
