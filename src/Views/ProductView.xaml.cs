@@ -88,26 +88,26 @@ public partial class ProductView : UserControl
     // Window.ContextMenu 是独立弹窗，不继承 visual tree DataContext，用 PlacementTarget 取。
     private void ProductProperties_Click(object sender, RoutedEventArgs e)
     {
-        // The menu lives in a separate popup, so the product path comes from the clicked item's
+        // The menu lives in a separate popup, so the product name comes from the clicked item's
         // DataContext via PlacementTarget; a non-string or empty item is ignored.
         if (DataContext is not ProductViewModel vm) return;
-        string? path = null;
+        string? productName = null;
         if (sender is MenuItem mi && mi.Parent is ContextMenu cm &&
             cm.PlacementTarget is FrameworkElement fe)
-            path = fe.DataContext as string;
-        if (string.IsNullOrEmpty(path)) return;
-        vm.ShowProductProperties(path);
+            productName = fe.DataContext as string;
+        if (string.IsNullOrEmpty(productName)) return;
+        vm.ShowProductProperties(productName);
     }
 
     private void ProductGlobalVars_Click(object sender, RoutedEventArgs e)
     {
         if (DataContext is not ProductViewModel vm) return;
-        string? path = null;
+        string? productName = null;
         if (sender is MenuItem mi && mi.Parent is ContextMenu cm &&
             cm.PlacementTarget is FrameworkElement fe)
-            path = fe.DataContext as string;
-        if (string.IsNullOrEmpty(path)) return;
-        vm.ShowProductGlobalVars(path);
+            productName = fe.DataContext as string;
+        if (string.IsNullOrEmpty(productName)) return;
+        vm.ShowProductGlobalVars(productName);
     }
 
     private void ApplySidebarState(bool collapsed, bool animate)

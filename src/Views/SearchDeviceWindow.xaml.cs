@@ -124,7 +124,7 @@ public partial class SearchDeviceWindow : HandyControl.Controls.Window
         {
             // Deep copy while selecting
             var copy = info.Copy();
-            // Give it a new GUID so it doesn't collide with existing config in MainViewModel
+            // Give it a new GUID so it doesn't collide with cameras already in the config
             copy.Id = System.Guid.NewGuid();
             // A camera with no name is named as brand display name, dash, serial, e.g. "X-12345".
             if (string.IsNullOrEmpty(copy.CameraName))
